@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using LanmeLio.Kit;
 
 namespace LanmeLio.DriverInspector
@@ -267,5 +268,17 @@ namespace LanmeLio.DriverInspector
                 a.Steps.Insert(0, "Check the camera privacy shutter or camera key, and that the camera is allowed in the Windows privacy settings.");
             return a;
         }
+    }
+
+    /// <summary>What a problem code means for one device and what to try, in order.</summary>
+    internal sealed class ProblemAdvice
+    {
+        public ProblemAdvice() { Steps = new List<string>(); }
+
+        public int Code { get; set; }
+        public string Label { get; set; }
+        public Tone Tone { get; set; }
+        public string Meaning { get; set; }
+        public List<string> Steps { get; private set; }
     }
 }

@@ -290,4 +290,14 @@ namespace LanmeLio.DriverInspector
             return t;
         }
     }
+
+    /// <summary>What a device is, as a buyer would name it; IdDb.Classify decides.</summary>
+    internal enum DevKind
+    {
+        Other, Bluetooth, Wifi, Ethernet, CardReader, Camera, Touchpad, Fingerprint, Keyboard, Mouse,
+        Battery, Monitor, Graphics, Audio, Sensor, Printer, Usb, Storage, Chipset, Software
+    }
+
+    /// <summary>The filter chips of the device list; All is the default.</summary>
+    internal enum DriverFilter { All, Problems, ThirdParty, Microsoft, Old }
 }
