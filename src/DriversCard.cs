@@ -463,7 +463,9 @@ namespace LanmeLio.DriverInspector {
         return;
       }
       using (BufferedGraphics buffer = BufferedGraphicsManager.Current.Allocate(e.Graphics, clip)) {
-        // The buffer covers only the clip, so drawing outside it is discarded.
+        // The buffer covers only the clip, so drawing outside it is discarded. Where the buffer
+        // starts at its own origin (Mono) it is moved so card coordinates land on the clip.
+        if (buffer.Graphics.VisibleClipBounds.Location != (PointF)clip.Location) buffer.Graphics.TranslateTransform(-clip.X, -clip.Y);
         buffer.Graphics.SetClip(clip);
         base.OnPaint(new PaintEventArgs(buffer.Graphics, clip));
         buffer.Render(e.Graphics);
