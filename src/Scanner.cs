@@ -208,7 +208,7 @@ namespace LanmeLio.DriverInspector
         /// The strings of a REG_MULTI_SZ buffer (UTF-16, each ended by a NUL, the list by an empty
         /// string); a REG_SZ buffer gives its one string. Null gives none.
         /// </summary>
-        internal static string[] Strings(byte[] buffer)
+        static string[] Strings(byte[] buffer)
         {
             if (buffer == null) return new string[0];
             return Encoding.Unicode.GetString(buffer).Split('\0').TakeWhile(x => x.Length > 0).ToArray();

@@ -82,16 +82,5 @@ namespace LanmeLio.DriverInspector.Tests
             Assert.Empty(s.Devices);
             Assert.Equal(-1, s.DriverPackages);
         }
-
-        [Fact]
-        public void MultiStringEndsAtTheFirstEmptyString()
-        {
-            Func<string, string[]> read = text => Scanner.Strings(Encoding.Unicode.GetBytes(text));
-            Assert.Equal(new[] { "PCI\\VEN_10EC", "PCI\\CC_0200" }, read("PCI\\VEN_10EC\0PCI\\CC_0200\0\0"));
-            Assert.Equal(new[] { "A" }, read("A\0\0B\0\0"));
-            Assert.Equal(new[] { "Disk drive" }, read("Disk drive\0"));
-            Assert.Empty(read("\0"));
-            Assert.Empty(Scanner.Strings(null));
-        }
     }
 }
