@@ -37,7 +37,6 @@ namespace LanmeLio.Kit
 
         internal string Subtitle
         {
-            get { return subtitle; }
             set { subtitle = value ?? String.Empty; Invalidate(); }
         }
 
@@ -125,7 +124,6 @@ namespace LanmeLio.Kit
             page.Controls.Add(content);
             page.Resize += delegate { Relayout(); };
             Application.AddMessageFilter(this);
-           
             Header = new AppHeader(T, mark);
             Controls.Add(page);
             Controls.Add(Header);
@@ -174,7 +172,7 @@ namespace LanmeLio.Kit
 
         public void ShowBusy(string title, string text)
         {
-            Show(new MessageCard(T, Tone.Info, title, text, true));
+            ShowCards(new MessageCard(T, Tone.Info, title, text, true));
             Cursor = Cursors.AppStarting;
         }
 
@@ -182,14 +180,9 @@ namespace LanmeLio.Kit
         {
             MessageCard m = new MessageCard(T, tone, title, text, false);
             m.Changed = Relayout;
-            Show(m);
+            ShowCards(m);
             Cursor = Cursors.Default;
             return m;
-        }
-
-        public void ShowCards(CardBase[] list)
-        {
-            Show(list);
         }
 
         /// <summary>The page is complete: back to the top, with the normal cursor.</summary>
@@ -197,10 +190,9 @@ namespace LanmeLio.Kit
         {
             Cursor = Cursors.Default;
             page.AutoScrollPosition = Point.Empty;
-            Relayout();
         }
 
-        private void Show(params CardBase[] list)
+        public void ShowCards(params CardBase[] list)
         {
             content.SuspendLayout();
             foreach (CardBase c in cards)

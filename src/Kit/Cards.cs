@@ -45,12 +45,10 @@ namespace LanmeLio.Kit
             action.Location = new Point(Width - Pad - action.Width, (Height - action.Height) / 2);
         }
 
-        protected override void OnPaint(PaintEventArgs e)
+        protected override void PaintContent(Graphics g)
         {
-            Graphics g = e.Graphics;
-            g.Clear(Palette.Page);
+            // Tints the white card that CardBase painted.
             RectangleF r = new RectangleF(0.5f, 0.5f, Width - 1f, Height - 1f);
-            Ui.Fill(g, Palette.Card, r, T.F(14));
             Ui.Fill(g, Palette.Soft(tone), r, T.F(14));
             Ui.Stroke(g, Color.FromArgb(60, Palette.Of(tone)), 1f, r, T.F(14));
             Ui.StatusIcon(g, tone, new RectangleF(Pad, (Height - T.F(22)) / 2, T.F(22), T.F(22)));

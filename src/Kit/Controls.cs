@@ -57,9 +57,11 @@ namespace LanmeLio.Kit
 
         private bool ShowsGlyph { get { return !String.IsNullOrEmpty(glyph) && theme.Icons != null; } }
 
+        private Font TextFont { get { return kind == ButtonKind.Primary ? theme.BodyBold : theme.Body; } }
+
         private Size Preferred()
         {
-            Font f = kind == ButtonKind.Primary ? theme.BodyBold : theme.Body;
+            Font f = TextFont;
             int pad = theme.S(compact ? 12 : 16);
             int w = Ui.Measure(Text, f).Width + pad * 2;
             if (ShowsGlyph) w += Ui.Measure(glyph, theme.Icons).Width + theme.S(8);
@@ -109,7 +111,7 @@ namespace LanmeLio.Kit
                     fg = Enabled ? Palette.Indigo : Palette.Faint;
                     break;
             }
-            Font f = kind == ButtonKind.Primary ? theme.BodyBold : theme.Body;
+            Font f = TextFont;
             Size ts = Ui.Measure(Text, f);
             int x = kind == ButtonKind.Link ? theme.S(compact ? 6 : 8) : theme.S(compact ? 12 : 16);
             if (ShowsGlyph)
