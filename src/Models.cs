@@ -83,10 +83,10 @@ namespace LanmeLio.DriverInspector
 
         public bool IsOld(DateTime now)
         {
-            // Only third-party drivers dated from year 2000 on can be old. The cutoff is strict: a
-            // driver dated exactly six years before now is not old, and one a day earlier is.
+            // Only third-party drivers dated from year 2000 on can be old. The cutoff compares days: a
+            // driver dated exactly six years before today is not old, and one a day earlier is.
             return IsThirdParty && DriverDate.HasValue && DriverDate.Value.Year >= 2000
-                   && DriverDate.Value < now.AddYears(-OldYears);
+                   && DriverDate.Value.Date < now.Date.AddYears(-OldYears);
         }
 
         /// <summary>First hardware ID, else first compatible ID; null when there is none.</summary>

@@ -81,11 +81,11 @@ namespace LanmeLio.DriverInspector.Tests
         [Fact]
         public void DriverOriginAgeAndSignatureRules()
         {
-            var now = new DateTime(2026, 12, 15);
-            DeviceRecord oem = Dev("Net", "LAN", @"PCI\VEN_10EC&DEV_8168", provider: "Realtek", inf: "oem3.inf", date: now.AddYears(-6));
+            var now = new DateTime(2026, 12, 15, 14, 30, 0);
+            DeviceRecord oem = Dev("Net", "LAN", @"PCI\VEN_10EC&DEV_8168", provider: "Realtek", inf: "oem3.inf", date: new DateTime(2020, 12, 15));
             Assert.True(oem.IsThirdParty);
             Assert.False(oem.IsOld(now));
-            oem.DriverDate = now.AddYears(-6).AddDays(-1);
+            oem.DriverDate = new DateTime(2020, 12, 14);
             Assert.True(oem.IsOld(now));
             Assert.False(Dev("Net", "LAN", "X", provider: "Microsoft", inf: "oem3.inf").IsThirdParty);
             Assert.False(Dev("Net", "LAN", "X", inf: "net.inf").IsThirdParty);
