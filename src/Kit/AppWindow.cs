@@ -206,6 +206,8 @@ namespace LanmeLio.Kit
             foreach (CardBase c in cards) if (c.Parent != content) content.Controls.Add(c);
             content.ResumeLayout(false);
             Relayout();
+            // Under Mono a window whose focus nobody holds gets no keys, so the program's shortcuts would not reach it.
+            if (!ContainsFocus) page.Focus();
         }
 
         /// <summary>Lays the cards out again, each as tall as it measures for its width.</summary>
