@@ -237,11 +237,12 @@ namespace LanmeLio.DriverInspector {
                 if (!hdaudio) r.DeviceName = Get(Devices, "PCI:" + r.VendorId + ":" + r.DeviceId);
                 // subsystem = the laptop maker's own badge
                 var sub = Regex.Match(id, @"SUBSYS_([0-9A-F]{4})([0-9A-F]{4})");
-                // SUBSYS_ssssvvvv: the last four digits name the board maker. SUBSYS_380917AA
-                // gives 17AA. It is recorded only when it is non-zero and differs from the chip
-                // vendor.
-                if (sub.Success && sub.Groups[2].Value != "0000" && sub.Groups[2].Value != r.VendorId) {
-                    r.BoardVendorId = sub.Groups[2].Value;
+                // PCI writes SUBSYS_ssssvvvv: the last four digits name the board maker, so
+                // SUBSYS_380917AA gives 17AA. A codec writes SUBSYS_vvvvssss: SUBSYS_17AA2215 gives
+                // 17AA. It is recorded only when it is non-zero and differs from the chip vendor.
+                string board = sub.Groups[hdaudio ? 1 : 2].Value;
+                if (sub.Success && board != "0000" && board != r.VendorId) {
+                    r.BoardVendorId = board;
                     r.BoardVendorName = Get(Pci, r.BoardVendorId);
                 }
                 // The match is greedy up to four digits, so both the two-digit PCI form and longer

@@ -11,8 +11,8 @@ namespace LanmeLio.DriverInspector
         public string DeviceId { get; set; }
         public string DeviceName { get; set; }   // fixed PnP name from the device database
         public string ClassText { get; set; }    // "sound device" / "printer (port 1/2)"
-        public string BoardVendorId { get; set; }   // PCI only — subsystem (board) vendor, 4 hex
-        public string BoardVendorName { get; set; } // PCI only — bundled name, may be null
+        public string BoardVendorId { get; set; }   // PCI and codecs — subsystem (board) vendor, 4 hex
+        public string BoardVendorName { get; set; } // PCI and codecs — bundled name, may be null
         public string Revision { get; set; }        // PCI only — rev byte as "0a", null if absent
         public string ShortId { get; set; }      // VVVV:DDDD | VID:PID | PNP0000
         /// <summary>

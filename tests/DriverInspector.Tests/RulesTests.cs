@@ -24,6 +24,8 @@ namespace LanmeLio.DriverInspector.Tests
             Assert.Equal("15", id.Revision);
             Assert.Equal(@"PCI\VEN_10EC&DEV_8168", id.ShortId);
             Assert.Equal("VEN_10EC&DEV_8168", IdDb.MatchKey(id));
+            // A codec writes the board vendor first.
+            Assert.Equal("MSI", IdDb.Parse(@"HDAUDIO\FUNC_01&VEN_10DE&DEV_0097&SUBSYS_1462397D&REV_1001", null).BoardVendorName);
         }
 
         [Fact]
