@@ -268,10 +268,10 @@ namespace LanmeLio.DriverInspector
             string product = m == null ? null : m.FriendlyModel;
             string maker   = m == null ? null : m.Maker;
 
-            // The PC model is preferred for laptops, or when no board is known. A leading maker
-            // name is stripped, so maker "Maker" with product "Maker Model 5" gives model "Model
-            // 5".
-            if (product != null && (s.IsLaptop || String.IsNullOrEmpty(s.BoardProduct))) {
+            // The PC model is preferred for laptops, or when no usable board is known. A leading
+            // maker name is stripped, so maker "Maker" with product "Maker Model 5" gives model
+            // "Model 5".
+            if (product != null && (s.IsLaptop || MachineInfo.Useful(s.BoardProduct) == null)) {
                 t.Maker = maker;
                 t.Model = (maker != null && product.StartsWith(maker + " ", StringComparison.OrdinalIgnoreCase))
                           ? product.Substring(maker.Length + 1) : product;
