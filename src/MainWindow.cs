@@ -151,7 +151,8 @@ namespace LanmeLio.DriverInspector {
             lastBackup = s.Demo ? Demo.Backup() : BackupStore.Load();
 
             // With no devices there is nothing to count or list. The only way on is the sample
-            // data, and ContentReady is still called so the message shows.
+            // data, and ContentReady is still called so the message shows. A --report run still
+            // writes its report, which lists no devices, and closes.
             if (s.Devices.Count == 0) {
                 subtitle = "No devices found";
                 SetSubtitle(subtitle);
@@ -159,6 +160,7 @@ namespace LanmeLio.DriverInspector {
                     "Neither SetupAPI nor WMI listed any device. This can happen in restricted sandboxes. You can still explore the app with sample data.")
                     .AddAction("Show demo", ButtonKind.Primary, "\uE768", ToggleDemo);
                 ContentReady();
+                if (reportPath != null) WriteReportAndClose();
                 return;
             }
 
