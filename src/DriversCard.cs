@@ -33,7 +33,7 @@ namespace LanmeLio.DriverInspector {
         case DriverFilter.Problems:   return "Problems";
         case DriverFilter.ThirdParty: return "Third-party";
         case DriverFilter.Microsoft:  return "Microsoft";
-        case DriverFilter.Old:        return "Older than " + 6.ToString(CultureInfo.InvariantCulture) + " years";
+        case DriverFilter.Old:        return "Older than " + DeviceRecord.OldYears.ToString(CultureInfo.InvariantCulture) + " years";
         default:                      return "All";
       }
     }
@@ -665,7 +665,7 @@ namespace LanmeLio.DriverInspector {
         Ui.TextFit(g, d.DisplayName, T.Body, Palette.Text, cols[0], twoY, x2 - cols[0] - chipW - T.S(10));
 
         string second = d.HasDriver ? UiX.Join(new string[] { d.DriverProvider, d.DriverVersion, d.DateText, d.InfOriginal ?? d.InfName }) : "No driver installed";
-        if (old) second += " · older than " + 6.ToString(CultureInfo.InvariantCulture) + " years";
+        if (old) second += " · older than " + DeviceRecord.OldYears.ToString(CultureInfo.InvariantCulture) + " years";
         Ui.TextFit(g, second, T.Small, old ? Palette.Ink(Tone.Info) : Palette.Muted, cols[0], twoY + h2.Height + T.S(2), x2 - cols[0]);
       }
     }

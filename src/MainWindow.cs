@@ -347,11 +347,9 @@ namespace LanmeLio.DriverInspector {
 
             int old = s.OldCount;
             int unsigned = s.UnsignedCount;
-            // The six is written into the text only. Keep it in step with the age rule behind
-            // OldCount and IsOld.
             statThird.Set(s.ThirdPartyCount.ToString(CultureInfo.InvariantCulture), "devices",
-                (old > 0 ? old.ToString(CultureInfo.InvariantCulture) + " older than " + 6.ToString(CultureInfo.InvariantCulture) + " years"
-                         : "None older than " + 6.ToString(CultureInfo.InvariantCulture) + " years")
+                (old > 0 ? old.ToString(CultureInfo.InvariantCulture) + " older than " + DeviceRecord.OldYears.ToString(CultureInfo.InvariantCulture) + " years"
+                         : "None older than " + DeviceRecord.OldYears.ToString(CultureInfo.InvariantCulture) + " years")
                 + (unsigned > 0 ? " · " + unsigned.ToString(CultureInfo.InvariantCulture) + " unsigned" : String.Empty),
                 Tone.Neutral);
         }
@@ -388,7 +386,7 @@ namespace LanmeLio.DriverInspector {
                 if (query != null) {
                     string text = "The safest source for chipset, card reader, audio and wireless drivers is " + support.Phrase + ".";
                     if (old > 0) text += " " + Fmt.Plural(old, "third-party driver is", "third-party drivers are")
-                        + " older than " + 6.ToString(CultureInfo.InvariantCulture)
+                        + " older than " + DeviceRecord.OldYears.ToString(CultureInfo.InvariantCulture)
                         + " years — not a problem by itself, but newer versions may be listed there.";
                     items.Add(new Item(Tone.Info, "Drivers for your " + support.ShortName + (support.IsBoard ? " motherboard" : String.Empty), text) {
                         Glyph = "\uE896",
