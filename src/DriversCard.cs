@@ -478,8 +478,8 @@ namespace LanmeLio.DriverInspector {
 
       UiX.Field(g, T, fieldRect, box.Focused);
       if (T.Icons != null) {
-        Size s = Ui.Measure("\uE721", T.Icons);
-        Ui.TextAt(g, "\uE721", T.Icons, Palette.Faint, fieldRect.X + T.S(13), fieldRect.Y + (fieldRect.Height - s.Height) / 2 + T.S(1));
+        Size s = Ui.Measure(UiX.Search, T.Icons);
+        Ui.TextAt(g, UiX.Search, T.Icons, Palette.Faint, fieldRect.X + T.S(13), fieldRect.Y + (fieldRect.Height - s.Height) / 2 + T.S(1));
       }
 
       // ---- rows ---------------------------------------------------
@@ -555,7 +555,7 @@ namespace LanmeLio.DriverInspector {
 
       int cy = r.Top + r.Height / 2;
       if (T.Icons != null) {
-        string chev = open ? "\uE70D" : "\uE76C";
+        string chev = open ? UiX.ChevronDown : UiX.ChevronRight;
         Size s = Ui.Measure(chev, T.Icons);
         Ui.TextAt(g, chev, T.Icons, Palette.Muted, Pad + T.S(12) - s.Width / 2 + T.S(6), cy - s.Height / 2 + T.S(1));
       } else {

@@ -230,7 +230,7 @@ namespace LanmeLio.DriverInspector {
 
             lookup.SetDevices(s.Devices);
             if (s.Demo) {
-                lookup.Lookup("USB\\VID_8087&PID_0026");   // the unknown host controller
+                lookup.Lookup(Demo.LookupExample);
             } else {
                 // Looks up the first erroring device that has a short ID. Otherwise the lookup is
                 // cleared, so a result from an earlier scan doesn't remain.
