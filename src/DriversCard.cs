@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Globalization;
 using System.Linq;
-using System.Management;
 using System.Windows.Forms;
 using LanmeLio.Kit;
 
@@ -488,19 +487,19 @@ namespace LanmeLio.DriverInspector {
       bool wide = Wide(Width);
       int[] cols = Columns(Width);
 
-      bool wasExpanded = true;               // true until the first group row is passed
+      bool firstGroup = true;                // true until the first group row is passed
       for (int i = 0; i < rows.Count; i++) {
         Row r = rows[i];
         bool isGroup = r.Kind == RowKind.Group;
         if (r.Top > clip.Bottom || r.Top + r.Height < clip.Top) {
           // A group row outside the clip still clears the flag, so only the topmost group row in
           // the list skips its separator, even when it is scrolled out of the clip.
-          if (isGroup) wasExpanded = false;
+          if (isGroup) firstGroup = false;
           continue;                          // outside the invalidated region
         }
         switch (r.Kind) {
           case RowKind.Header: PaintHeader(g, r, cols); break;
-          case RowKind.Group:  PaintGroup(g, r, i, wasExpanded); break;
+          case RowKind.Group:  PaintGroup(g, r, i, firstGroup); break;
           case RowKind.Device: PaintDevice(g, r, i, wide, cols); break;
           case RowKind.Detail: PaintDetail(g, r); break;
           case RowKind.More: {
@@ -517,7 +516,7 @@ namespace LanmeLio.DriverInspector {
               T.Body, Palette.Muted, Pad + T.S(4), r.Top + T.S(18), Width - Pad * 2);
             break;
         }
-        if (isGroup) wasExpanded = false;
+        if (isGroup) firstGroup = false;
       }
     }
 
@@ -720,13 +719,13 @@ namespace LanmeLio.DriverInspector {
 
     List<KeyValuePair<string, string>> DetailLines(DeviceRecord d) {
       List<KeyValuePair<string, string>> l = new List<KeyValuePair<string, string>>();
-      IdInfo inf = d.Id;
+      IdInfo id = d.Id;
       l.Add(new KeyValuePair<string, string>("Status", d.NeedsAttention ? "Code " + d.Problem.ToString(CultureInfo.InvariantCulture) + " — " + Advice.Label(d.Problem) : "Working properly"));
       l.Add(new KeyValuePair<string, string>("Hardware ID", d.PrimaryId ?? "—"));
       string compat = d.CompatibleIds.FirstOrDefault();
       if (compat != null) l.Add(new KeyValuePair<string, string>("Compatible ID", compat));
-      if (inf.VendorText != null) l.Add(new KeyValuePair<string, string>("Vendor", inf.VendorText + (inf.BoardVendorName != null ? " · made for " + inf.BoardVendorName : "")));
-      string kind = UiX.Join(new string[] { IdDb.KindLabel(d.Kind), inf.DeviceName, inf.DeviceName == null ? inf.ClassText : null });
+      if (id.VendorText != null) l.Add(new KeyValuePair<string, string>("Vendor", id.VendorText + (id.BoardVendorName != null ? " · made for " + id.BoardVendorName : "")));
+      string kind = UiX.Join(new string[] { IdDb.KindLabel(d.Kind), id.DeviceName, id.DeviceName == null ? id.ClassText : null });
       if (kind.Length > 0) l.Add(new KeyValuePair<string, string>("Device type", kind));
 
       l.Add(new KeyValuePair<string, string>("Driver", d.HasDriver ? UiX.Join(new string[] { d.DriverProvider, d.DriverVersion, d.DateText }) : "No driver installed"));
